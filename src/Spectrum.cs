@@ -1337,10 +1337,10 @@ namespace cSharpSpectrum
 				
 				try
 				{
-					tapedeck.glEarBit = m_SoundInBuffer[soundInBuffPosition];
+					tapedeck.glEarBit = m_SoundInBuffer[soundInBuffPosition] > 128 ? 0x40 : 0;
 				}
 				catch { }
-				if (tapedeck.glEarBit > 128)
+				if (tapedeck.glEarBit == 0x40)
 				{
 					lEarVal = 15;
 				}
@@ -2127,11 +2127,6 @@ namespace cSharpSpectrum
 			
 			_br.Close();
 			_is.Close();
-
-
-			IFF1(_IFF2);
-			REFRESH(2);
-			poppc();
 		}
 
 		public void CloseTAPFile()
@@ -2248,8 +2243,9 @@ namespace cSharpSpectrum
 			}
 			else
 			{
-				// A flag mismatch skips the block so the next call tries the following one.
-				TAPpos += lLen;
+				// A flag mismatch skips the block and its checksum so the next call tries the
+				// following one.
+				TAPpos += lLen + 1;
 				bGood = false;
 			}
 			return bGood;

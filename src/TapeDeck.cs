@@ -7,7 +7,7 @@ namespace cSharpSpectrum
     /// <summary>
     /// Plays .tzx and .wav tapes into the ear bit. A TZX file is turned into a list of pulses when
     /// it is loaded: a positive entry is a pulse that flips the ear bit at its end, a negative one
-    /// a pause that leaves the level low, and 0 stops the tape. A WAV file is played sample by
+    /// a pause that then leaves the level low, and 0 stops the tape. A WAV file is played sample by
     /// sample at 3.5 MHz.
     /// </summary>
     public class TapeDeck
@@ -238,8 +238,9 @@ namespace cSharpSpectrum
                     break;
                 }
                 int pulse = m_Pulses[m_PulsePos];
-                if (pulse < 0)
+                if (pulse < 0 && m_PulseTStates >= nTStatesPerSecond / 1000)
                 {
+                    // a pause holds the level for 1 ms, so that the last edge ends, then goes low
                     glEarBit = 0;
                 }
                 if (m_PulseTStates < Math.Abs(pulse))
