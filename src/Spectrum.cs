@@ -1844,8 +1844,8 @@ namespace cSharpSpectrum
 
 		/// <summary>
 		/// Reads the v2/v3 extended header, then the memory pages. Byte 0 of xBuffer is the header
-		/// length and bytes 2-3 are the real PC. headLeft tracks header bytes consumed; the 2 added
-		/// at the end covers the length word itself, so page data starts at offset length + 2.
+		/// length and bytes 2-3 are the real PC. headLeft tracks header bytes consumed; page data
+		/// starts at offset length + 2, past the length word itself.
 		/// </summary>
 		private void ReadZ80V2orV3Snap(BinaryReader _is, int bytesLeft)
 		{
@@ -1978,7 +1978,9 @@ namespace cSharpSpectrum
 			{
 				headLeft += 16;
 			}
-			headLeft += 2;
+			// Version 3 headers run on past the fields above, so the pages start at the header's
+			// length plus its length word whatever was read.
+			headLeft = _length + 2;
 
 // continue reading snapshot pages
 

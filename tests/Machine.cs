@@ -49,7 +49,8 @@ namespace cSharpSpectrum.Tests
                 {
                     tv.PressKey(tv, new KeyEventArgs(chord[i]), false);
                 }
-                Frames(tv, 3);
+                // the ROM takes the same key again only after it has been up for five frames
+                Frames(tv, 6);
             }
         }
 

@@ -1,0 +1,46 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace cSharpSpectrum.Tests
+{
+    public class KeyboardTests
+    {
+        /// <summary>The pointer moves onto a point of the on-screen keyboard, presses and releases there.</summary>
+        static void Raise(Form form, string name, MouseButtons button, int x, int y)
+        {
+            typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { new MouseEventArgs(button, 1, x, y, 0) });
+        }
+
+        static void Press(Form form, int x, int y)
+        {
+            Raise(form, "OnMouseMove", MouseButtons.None, x, y);
+            Raise(form, "OnMouseDown", MouseButtons.Left, x, y);
+        }
+
+        [Fact]
+        public void AClickPressesAndReleasesAKeyAndCapsShiftLatches()
+        {
+            frmTV tv = Machine.Start();
+            Spectrum zx = tv.spectrum;
+            frmKeyboard kb = zx.keyboard;
+
+            Press(kb, 83, 196);     // Q
+            Assert.Equal(0, zx.In(0xfbfe) & 0x01);
+            Raise(kb, "OnMouseUp", MouseButtons.Left, 83, 196);
+            Assert.Equal(1, zx.In(0xfbfe) & 0x01);
+
+            Press(kb, 66, 324);     // CAPS SHIFT
+            Raise(kb, "OnMouseUp", MouseButtons.Left, 66, 324);
+            Assert.Equal(0, zx.In(0xfefe) & 0x01);
+
+            Press(kb, 83, 196);
+            Assert.Equal(0, zx.In(0xfbfe) & 0x01);
+            Assert.Equal(0, zx.In(0xfefe) & 0x01);
+            Raise(kb, "OnMouseUp", MouseButtons.Left, 83, 196);
+            Assert.Equal(1, zx.In(0xfbfe) & 0x01);
+            Assert.Equal(1, zx.In(0xfefe) & 0x01);
+        }
+    }
+}
