@@ -106,6 +106,12 @@ namespace cSharpSpectrum.Tests
         /// </summary>
         public static Spectrum Run(params int[] code)
         {
+            return Run(zx => { }, code);
+        }
+
+        /// <summary>The same, with the machine set up further before the frame.</summary>
+        public static Spectrum Run(Action<Spectrum> setUp, params int[] code)
+        {
             Spectrum zx = Start().spectrum;
             for (int i = 0; i < code.Length; i++)
             {
@@ -113,6 +119,7 @@ namespace cSharpSpectrum.Tests
             }
             zx.PC(0x8000);
             zx.SP(0xf000);
+            setUp(zx);
             zx.execute();
             return zx;
         }

@@ -91,17 +91,10 @@ namespace cSharpSpectrum.Tests
         [Fact]
         public void LdirCopiesAndCpirFinds()
         {
-            int[] code =
-            {
+            Spectrum zx = Machine.Run(m => "HELLO".ToCharArray().Select((ch, i) => m.mem[0x9000 + i] = ch).ToArray(),
                 0x21, 0x00, 0x90, 0x11, 0x00, 0x91, 0x01, 0x05, 0x00, 0xed, 0xb0,   // LDIR 5 bytes 9000 -> 9100
                 0x21, 0x00, 0x90, 0x01, 0x05, 0x00, 0x3e, 0x4c, 0xed, 0xb1,         // CPIR for 'L'
-                0x76,
-            };
-            Spectrum zx = Machine.Start().spectrum;
-            "HELLO".ToCharArray().Select((ch, i) => zx.mem[0x9000 + i] = ch).ToArray();
-            for (int i = 0; i < code.Length; i++) zx.mem[0x8000 + i] = code[i];
-            zx.PC(0x8000);
-            zx.execute();
+                0x76);
 
             Assert.Equal("HELLO", new string(Enumerable.Range(0x9100, 5).Select(a => (char)zx.mem[a]).ToArray()));
             Assert.Equal(0x9105, zx.DE());
@@ -123,15 +116,9 @@ namespace cSharpSpectrum.Tests
         [Fact]
         public void CallAndReturnOnACondition()
         {
-            Spectrum zx = Machine.Start().spectrum;
-            // LD DE,0; XOR A; CALL NZ,8100; CALL Z,8100; HALT
-            int[] code = { 0x11, 0x00, 0x00, 0xaf, 0xc4, 0x00, 0x81, 0xcc, 0x00, 0x81, 0x76 };
-            for (int i = 0; i < code.Length; i++) zx.mem[0x8000 + i] = code[i];
-            // INC DE; RET NZ; RET Z
-            zx.mem[0x8100] = 0x13; zx.mem[0x8101] = 0xc0; zx.mem[0x8102] = 0xc8;
-            zx.PC(0x8000);
-            zx.SP(0xf000);
-            zx.execute();
+            // LD DE,0; XOR A; CALL NZ,8100; CALL Z,8100; HALT, and at 8100 INC DE; RET NZ; RET Z
+            Spectrum zx = Machine.Run(m => { m.mem[0x8100] = 0x13; m.mem[0x8101] = 0xc0; m.mem[0x8102] = 0xc8; },
+                0x11, 0x00, 0x00, 0xaf, 0xc4, 0x00, 0x81, 0xcc, 0x00, 0x81, 0x76);
 
             Assert.Equal(1, zx.DE());
             Assert.Equal(0x800a, zx.PC());
@@ -150,15 +137,9 @@ namespace cSharpSpectrum.Tests
         [Fact]
         public void AnIm2InterruptEndsTheFrameAndLeavesHalt()
         {
-            Spectrum zx = Machine.Start().spectrum;
-            // LD A,90; LD I,A; IM 2; EI; HALT
-            int[] code = { 0x3e, 0x90, 0xed, 0x47, 0xed, 0x5e, 0xfb, 0x76 };
-            for (int i = 0; i < code.Length; i++) zx.mem[0x8000 + i] = code[i];
-            zx.mem[0x90ff] = 0x00;
-            zx.mem[0x9100] = 0xa0;
-            zx.PC(0x8000);
-            zx.SP(0xf000);
-            zx.execute();
+            // LD A,90; LD I,A; IM 2; EI; HALT, with the vector A000 at 90FF
+            Spectrum zx = Machine.Run(m => { m.mem[0x90ff] = 0x00; m.mem[0x9100] = 0xa0; },
+                0x3e, 0x90, 0xed, 0x47, 0xed, 0x5e, 0xfb, 0x76);
 
             Assert.Equal(0xa000, zx.PC());
             Assert.Equal(0x8008, zx.mem[0xeffe] | zx.mem[0xefff] << 8);
@@ -169,14 +150,8 @@ namespace cSharpSpectrum.Tests
         [Fact]
         public void NoInterruptRightAfterEi()
         {
-            Spectrum zx = Machine.Start().spectrum;
             // EI; LD A,5; HALT, started 4 T-states before the frame's end
-            int[] code = { 0xfb, 0x3e, 0x05, 0x76 };
-            for (int i = 0; i < code.Length; i++) zx.mem[0x8000 + i] = code[i];
-            zx.PC(0x8000);
-            zx.SP(0xf000);
-            zx.local_tstates = -4;
-            zx.execute();
+            Spectrum zx = Machine.Run(m => m.local_tstates = -4, 0xfb, 0x3e, 0x05, 0x76);
 
             Assert.Equal(5, zx.A());
             Assert.Equal(0x38, zx.PC());
