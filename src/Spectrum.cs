@@ -1301,6 +1301,7 @@ namespace cSharpSpectrum
 
 		public void soundInStop()
 		{
+			soundInEnabled = false;
 			if (m_Recorder != null)
 			{
 				try 

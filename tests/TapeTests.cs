@@ -146,11 +146,12 @@ namespace cSharpSpectrum.Tests
         }
 
         [Fact]
-        public void SoundInputDrivesTheEarBit()
+        public void SoundInputDrivesTheEarBitUntilItIsStopped()
         {
-            // half a second above the middle, then half a second below it
+            // a third of a second above the middle, a third below it, a third above again
+            byte[] high = Enumerable.Repeat((byte)0xb0, 14700).ToArray(), low = Enumerable.Repeat((byte)0x50, 14700).ToArray();
             string file = Machine.TempFile(".raw");
-            File.WriteAllBytes(file, Enumerable.Repeat((byte)0xb0, 22050).Concat(Enumerable.Repeat((byte)0x50, 22050)).ToArray());
+            File.WriteAllBytes(file, high.Concat(low).Concat(high).ToArray());
             Environment.SetEnvironmentVariable("WAVEIN", file);
             frmTV tv = Machine.Booted();
             try
@@ -163,7 +164,11 @@ namespace cSharpSpectrum.Tests
                     Machine.Frames(tv, 1);
                 }
                 Assert.Equal(0x40, tv.spectrum.In(0xfe) & 0x40);
-                Machine.Frames(tv, 30);
+                Machine.Frames(tv, 20);
+                Assert.Equal(0, tv.spectrum.In(0xfe) & 0x40);
+
+                tv.SetSoundIn(false);
+                Machine.Frames(tv, 20);
                 Assert.Equal(0, tv.spectrum.In(0xfe) & 0x40);
             }
             finally
