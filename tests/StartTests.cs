@@ -21,6 +21,15 @@ namespace cSharpSpectrum.Tests
             while ((mem[addr + x / 8] & (0x80 >> (x % 8))) == 0) x++;
             Assert.Equal(Color.Black.ToArgb(), tv.screen.GetPixel(32 + x, 24 + y).ToArgb());
             Assert.Equal(Color.FromArgb(0xd7, 0xd7, 0xd7).ToArgb(), tv.screen.GetPixel(32 + x - 1, 24 + y).ToArgb());
+
+            // a flashing cell swaps its ink and paper every 16 frames
+            mem[0x4000] = 0xff;
+            mem[0x5800] = 0x80 | 0x07;
+            tv.RunFrame();
+            Color before = tv.screen.GetPixel(32, 24);
+            Machine.Frames(tv, 16);
+            Assert.NotEqual(before, tv.screen.GetPixel(32, 24));
+            Assert.Contains(Color.Black.ToArgb(), new[] { before.ToArgb(), tv.screen.GetPixel(32, 24).ToArgb() });
         }
 
         [Fact]
