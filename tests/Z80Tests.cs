@@ -116,11 +116,11 @@ namespace cSharpSpectrum.Tests
         [Fact]
         public void CallAndReturnOnACondition()
         {
-            // LD DE,0; XOR A; CALL NZ,8100; CALL Z,8100; HALT, and at 8100 INC DE; RET NZ; RET Z
-            Spectrum zx = Machine.Run(m => { m.mem[0x8100] = 0x13; m.mem[0x8101] = 0xc0; m.mem[0x8102] = 0xc8; },
+            // LD DE,0; XOR A; CALL NZ,8100; CALL Z,8100; HALT, and at 8100 INC DE; RET NZ; INC DE; RET Z
+            Spectrum zx = Machine.Run(m => new[] { 0x13, 0xc0, 0x13, 0xc8 }.CopyTo(m.mem, 0x8100),
                 0x11, 0x00, 0x00, 0xaf, 0xc4, 0x00, 0x81, 0xcc, 0x00, 0x81, 0x76);
 
-            Assert.Equal(1, zx.DE());
+            Assert.Equal(2, zx.DE());
             Assert.Equal(0x800a, zx.PC());
             Assert.Equal(0xf000, zx.SP());
         }
