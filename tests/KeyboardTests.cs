@@ -26,6 +26,11 @@ namespace cSharpSpectrum.Tests
             Spectrum zx = tv.spectrum;
             frmKeyboard kb = zx.keyboard;
 
+            // a press on the background starts a window drag through user32, and presses nothing
+            Press(kb, 10, 200);
+            Raise(kb, "OnMouseUp", MouseButtons.Left, 10, 200);
+            Assert.Equal(0xff, zx.In(0x00fe) | 0xe0);
+
             Press(kb, 83, 196);     // Q
             Assert.Equal(0, zx.In(0xfbfe) & 0x01);
             Raise(kb, "OnMouseUp", MouseButtons.Left, 83, 196);
