@@ -28,12 +28,15 @@ namespace cSharpSpectrum
         public int tstatesPerInterrupt;
 
         // registers; B and C are kept as bytes, DE, HL, IX and IY as pairs
-        public int _A, _F, _B, _C;
-        public int _DE, _HL, _IX, _IY, _SP, _PC;
-        public int _AF_, _BC_, _DE_, _HL_;
-        public int _I, _R, _IM;
-        public bool _IFF1, _IFF2;
-        public bool halted;
+        public int _A, _B, _C;
+        public int _DE, _HL, _IX, _PC;
+        public int _AF_;
+        public bool _IFF2;
+        private int _F, _IY, _SP;
+        private int _BC_, _DE_, _HL_;
+        private int _I, _R, _IM;
+        private bool _IFF1;
+        private bool halted;
 
         // T-states, counting up to 0 at the next interrupt
         public int local_tstates;

@@ -103,7 +103,7 @@ namespace cSharpSpectrum
         /// Draws the 256x192 pixels from 0x4000 and their attributes from 0x5800 inside the
         /// border.
         /// </summary>
-        public void DrawScreen()
+        private void DrawScreen()
         {
             int[] mem = spectrum.mem;
             int border = palette[spectrum.z80_newBorder & 7];
