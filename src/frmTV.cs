@@ -151,6 +151,12 @@ namespace cSharpSpectrum
             return true;
         }
 
+        protected override bool IsInputChar(char charCode)
+        {
+            // typed letters go to the machine, not to the menus' mnemonics
+            return true;
+        }
+
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             timerFrame.Stop();

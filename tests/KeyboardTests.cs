@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -46,6 +47,32 @@ namespace cSharpSpectrum.Tests
             Raise(kb, "OnMouseUp", MouseButtons.Left, 83, 196);
             Assert.Equal(1, zx.In(0xfbfe) & 0x01);
             Assert.Equal(1, zx.In(0xfefe) & 0x01);
+        }
+
+        /// <summary>A key message as the message loop hands it on: first to be pre-processed, then to the window.</summary>
+        static void Post(Form form, int msg, int wParam)
+        {
+            Message m = Message.Create(form.Handle, msg, (IntPtr)wParam, IntPtr.Zero);
+            if (form.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed)
+            {
+                form.WindowTarget.OnMessage(ref m);
+            }
+        }
+
+        [Fact]
+        public void ALetterTypedInTheTvGoesToTheMachineAndOpensNoMenu()
+        {
+            frmTV tv = Machine.Start();
+            Spectrum zx = tv.spectrum;
+            tv.Show();
+
+            Post(tv, 0x100, (int)Keys.O);   // WM_KEYDOWN
+            Assert.Equal(0, zx.In(0xdffe) & 0x02);
+            Post(tv, 0x102, 'o');           // WM_CHAR
+            Post(tv, 0x101, (int)Keys.O);   // WM_KEYUP
+            Assert.Equal(0x02, zx.In(0xdffe) & 0x02);
+            Assert.False(((ToolStripMenuItem)tv.MainMenuStrip.Items[1]).DropDown.Visible);
+            tv.Close();
         }
     }
 }
