@@ -1331,7 +1331,7 @@ namespace cSharpSpectrum
 					soundInBuffPosition++;
 					if (soundInBuffPosition >= m_SoundInBuffer.Length)
 					{
-						soundInBuffPosition = m_SoundInBuffer.Length;
+						soundInBuffPosition = m_SoundInBuffer.Length - 1;
 					}
 					soundInCurrentTPosition = soundInCurrentTPosition - 77;
 				}
@@ -1660,10 +1660,15 @@ namespace cSharpSpectrum
 			FileStream _is = File.OpenRead(filename);
 			BinaryReader _br = new BinaryReader(_is);
 
-			LoadZ80(_br, (int)_is.Length);
-
-			_br.Close();
-			_is.Close();
+			try
+			{
+				LoadZ80(_br, (int)_is.Length);
+			}
+			finally
+			{
+				_br.Close();
+				_is.Close();
+			}
 		}
 
 		/// <summary>
@@ -2238,6 +2243,7 @@ namespace cSharpSpectrum
 						m_lTapChecksum ^= TAPArray[TAPpos];
 						TAPpos += 1;
 					}
+					TAPpos += 1;    // the checksum
 					_IX = (_IX + lLen) & 0xffff;
 					_DE -= lLen;
 

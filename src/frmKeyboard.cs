@@ -217,7 +217,7 @@ namespace cSharpSpectrum
 
             zKeys[2].labels[0]      = "MAGENTA";
             zKeys[2].labels[1]      = "3";
-            zKeys[2].labels[2]      = "";
+            zKeys[2].labels[2]      = "3";
             zKeys[2].labels[3]      = "#";
             zKeys[2].labels[4]      = "LINE";
             zKeys[2].labels[5]      = "[Grfx.3]";
@@ -788,10 +788,10 @@ namespace cSharpSpectrum
                         if (zKeys[n].rect.PtInRect(mouse))
                         {
                             highlightKey(zKeys[n].rect.get());
-                            // This presses currentKey rather than n. MouseMove sets currentKey to
-                            // the hovered key and leaves it alone while the left button is held.
-                            // MouseUp releases that same index, so each press is paired with its
-                            // release.
+                            // currentKey is set to the key hit, even when no MouseMove came since
+                            // MouseUp cleared it. MouseMove leaves it alone while the left button
+                            // is held, so MouseUp releases that same index.
+                            currentKey = n;
                             MousePressKey(true, currentKey);
                             bIsDragging = false;
                             break;

@@ -36,6 +36,11 @@ namespace cSharpSpectrum.Tests
             Assert.Equal(0, zx.In(0xfbfe) & 0x01);
             Raise(kb, "OnMouseUp", MouseButtons.Left, 83, 196);
             Assert.Equal(1, zx.In(0xfbfe) & 0x01);
+            // a second click where the pointer stands, with no move between
+            Raise(kb, "OnMouseDown", MouseButtons.Left, 83, 196);
+            Assert.Equal(0, zx.In(0xfbfe) & 0x01);
+            Raise(kb, "OnMouseUp", MouseButtons.Left, 83, 196);
+            Assert.Equal(1, zx.In(0xfbfe) & 0x01);
 
             Press(kb, 66, 324);     // CAPS SHIFT
             Raise(kb, "OnMouseUp", MouseButtons.Left, 66, 324);

@@ -138,8 +138,11 @@ namespace cSharpSpectrum.Tests
         public void ATruncatedZ80PageFails()
         {
             var file = Paged(Image(), 23);
-            Exception e = Assert.Throws<Exception>(() => Load(file.Take(file.Count - 3)));
+            string name = Machine.TempFile(".z80");
+            File.WriteAllBytes(name, file.Take(file.Count - 3).ToArray());
+            Exception e = Assert.Throws<Exception>(() => Machine.Start().OpenSnapshot(name));
             Assert.Contains("truncated", e.Message);
+            using (new FileStream(name, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }  // the file was closed
         }
 
         [Fact]

@@ -163,7 +163,9 @@ namespace cSharpSpectrum.Tests
                     System.Threading.Thread.Sleep(50);
                     Machine.Frames(tv, 1);
                 }
-                Assert.Equal(0x40, tv.spectrum.In(0xfe) & 0x40);
+                tv.spectrum.K5(true);
+                Assert.Equal(0x4f, tv.spectrum.In(0xf7fe) & 0x5f);     // the ear high and only the key held down
+                tv.spectrum.K5(false);
                 Machine.Frames(tv, 20);
                 Assert.Equal(0, tv.spectrum.In(0xfe) & 0x40);
 
@@ -187,6 +189,10 @@ namespace cSharpSpectrum.Tests
             Assert.False(tv.spectrum.LoadTAP(0xff, 0x9000, program.Length));    // the header is skipped
             Assert.True(tv.spectrum.LoadTAP(0xff, 0x9000, program.Length));
             Assert.Equal(0xf5, tv.spectrum.mem[0x9004]);
+
+            tv.OpenTape(Tap(blocks));
+            Assert.False(tv.spectrum.LoadTAP(0x00, 0x9000, 40));    // the header is shorter than asked
+            Assert.True(tv.spectrum.LoadTAP(0xff, 0x9000, program.Length));
 
             blocks[1][5] ^= 1;
             tv.OpenTape(Tap(blocks));
