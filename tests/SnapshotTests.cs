@@ -96,12 +96,17 @@ namespace cSharpSpectrum.Tests
             return f;
         }
 
-        static Spectrum Load(IEnumerable<byte> file)
+        static string Write(IEnumerable<byte> file)
         {
             string name = Machine.TempFile(".z80");
             File.WriteAllBytes(name, file.ToArray());
+            return name;
+        }
+
+        static Spectrum Load(IEnumerable<byte> file)
+        {
             frmTV tv = Machine.Start();
-            tv.OpenSnapshot(name);
+            tv.OpenSnapshot(Write(file));
             return tv.spectrum;
         }
 
@@ -138,8 +143,7 @@ namespace cSharpSpectrum.Tests
         public void ATruncatedZ80PageFails()
         {
             var file = Paged(Image(), 23);
-            string name = Machine.TempFile(".z80");
-            File.WriteAllBytes(name, file.Take(file.Count - 3).ToArray());
+            string name = Write(file.Take(file.Count - 3));
             Exception e = Assert.Throws<Exception>(() => Machine.Start().OpenSnapshot(name));
             Assert.Contains("truncated", e.Message);
             using (new FileStream(name, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }  // the file was closed
