@@ -49,6 +49,8 @@ namespace cSharpSpectrum
         private Int32 soundInBuffPosition;
         private bool soundInEnabled;
         private int soundInCurrentTPosition;
+        // the recorder's callback thread and the emulation thread share the buffer and position
+        private readonly object soundInLock = new object();
 
         public TapeDeck tapedeck;
 
@@ -1285,16 +1287,19 @@ namespace cSharpSpectrum
 
 		/// <summary>
 		/// Runs on the recorder's callback. The buffer only grows, and each block restarts reading
-		/// at position 0.
+		/// at position 0, under soundInLock.
 		/// </summary>
 		private void soundInDataArrived(IntPtr data, int size)
 		{
-			if (m_SoundInBuffer == null || m_SoundInBuffer.Length < size)
-				m_SoundInBuffer = new byte[size];
+			lock (soundInLock)
+			{
+				if (m_SoundInBuffer == null || m_SoundInBuffer.Length < size)
+					m_SoundInBuffer = new byte[size];
 
-			// copy data
-			Marshal.Copy(data, m_SoundInBuffer, 0, size);
-			soundInBuffPosition = 0;
+				// copy data
+				Marshal.Copy(data, m_SoundInBuffer, 0, size);
+				soundInBuffPosition = 0;
+			}
 
 			// we don't waste CPU on processing data, but store it for later use
 		}
@@ -1325,22 +1330,25 @@ namespace cSharpSpectrum
 		{
 			if (soundInEnabled && m_SoundInBuffer != null)
 			{
-				soundInCurrentTPosition += tapeTstates;
-				if ((soundInCurrentTPosition) >= 77)
+				lock (soundInLock)
 				{
-					soundInBuffPosition++;
-					if (soundInBuffPosition >= m_SoundInBuffer.Length)
+					soundInCurrentTPosition += tapeTstates;
+					if ((soundInCurrentTPosition) >= 77)
 					{
-						soundInBuffPosition = m_SoundInBuffer.Length - 1;
+						soundInBuffPosition++;
+						if (soundInBuffPosition >= m_SoundInBuffer.Length)
+						{
+							soundInBuffPosition = m_SoundInBuffer.Length - 1;
+						}
+						soundInCurrentTPosition = soundInCurrentTPosition - 77;
 					}
-					soundInCurrentTPosition = soundInCurrentTPosition - 77;
-				}
 				
-				try
-				{
-					tapedeck.glEarBit = m_SoundInBuffer[soundInBuffPosition] > 128 ? 0x40 : 0;
+					try
+					{
+						tapedeck.glEarBit = m_SoundInBuffer[soundInBuffPosition] > 128 ? 0x40 : 0;
+					}
+					catch { }
 				}
-				catch { }
 				if (tapedeck.glEarBit == 0x40)
 				{
 					lEarVal = 15;
@@ -2102,7 +2110,8 @@ namespace cSharpSpectrum
 		/// Serves the ROM tape load routine from TAPArray. On entry A' holds the expected flag
 		/// byte, IX the destination and DE the length. On success bit 6 of F' is set; on failure
 		/// bits 0 and 6 are cleared, along with the upper byte. Execution then resumes at ROM
-		/// address 0x05E2.
+		/// address 0x05E2. A failed data block rewinds the tape; a failed header (flag 0) does not,
+		/// so the ROM's search for a named header goes on to the next block.
 		/// </summary>
 		public void HOOK_LDBYTES()
 		{
@@ -2112,8 +2121,8 @@ namespace cSharpSpectrum
 			}
 			else
 			{
+				if (_AF_ >= 0x100) TAPpos = 0;
 				_AF_ &= 0xBE;
-				TAPpos = 0;
 			}
 			ex_af_af();
 			PC(0x05e2);

@@ -22,10 +22,10 @@ namespace cSharpSpectrum.Tests
         }
 
         /// <summary>The header block and the data block of the program.</summary>
-        static byte[][] Blocks()
+        static byte[][] Blocks(string name = "test      ")
         {
             byte[] header = new byte[17];
-            "test      ".Select(c => (byte)c).ToArray().CopyTo(header, 1);
+            name.Select(c => (byte)c).ToArray().CopyTo(header, 1);
             header[11] = (byte)program.Length;
             header[14] = 0x80;                  // no auto-start line
             header[15] = (byte)program.Length;  // variables after the program
@@ -58,6 +58,13 @@ namespace cSharpSpectrum.Tests
 
             Machine.TypeLine(tv, "RUN");
             Assert.Contains("42", Machine.Screen(tv));
+
+            // a named program that is not the first on the tape: the search passes the other one
+            tv = Machine.Booted();
+            tv.OpenTape(Tap(Blocks("other     ").Concat(Blocks()).ToArray()));
+            Machine.TypeLine(tv, "LOAD \"TEST\"");
+            Machine.Frames(tv, 50);
+            Assert.Equal(program.Select(b => (int)b), ProgramInMemory(tv));
         }
 
         /// <summary>TZX standard-speed blocks with a second's pause after each.</summary>
