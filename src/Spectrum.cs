@@ -415,13 +415,13 @@ namespace cSharpSpectrum
 		}
 
 		/// <summary>
-		/// Little-endian: the low byte goes to addr and the high byte to addr + 1, and each write
-		/// goes through the ROM and contention rules.
+		/// Little-endian: the low byte goes to addr and the high byte to addr + 1, which wraps from
+		/// 0xFFFF to 0, and each write goes through the ROM and contention rules.
 		/// </summary>
 		public override void PokeW(int addr, int word)
 		{
 			PokeB(addr, word & 0xff);
-			PokeB(addr + 1, word >> 8);
+			PokeB((addr + 1) & 0xffff, word >> 8);
 		}
 
 		/// <summary>

@@ -111,6 +111,10 @@ namespace cSharpSpectrum.Tests
             Assert.Equal(0x1234, zx.HL());
             Assert.Equal(0x5678, zx.DE());
             Assert.Equal(0xf000, zx.SP());
+
+            // LD HL,1234; LD (FFFF),HL: the high byte wraps to 0, in the ROM, where it is dropped
+            zx = Machine.Run(0x21, 0x34, 0x12, 0x22, 0xff, 0xff, 0x76);
+            Assert.Equal(0x34, zx.mem[0xffff]);
         }
 
         [Fact]
