@@ -80,7 +80,8 @@ namespace cSharpSpectrum
             mnuSound.Checked = Properties.Settings.Default.sound;
             mnuAccelerator.Checked = Properties.Settings.Default.ed_Enabled;
 
-            KeyDown += (s, e) => PressKey(s, e, true);
+            // Alt with a letter opens a menu, which then takes the key's release: the machine skips it
+            KeyDown += (s, e) => { if (!e.Alt) PressKey(s, e, true); };
             KeyUp += (s, e) => PressKey(s, e, false);
             timerFrame.Interval = 1;
             timerFrame.Tick += (s, e) => RunFrame();

@@ -77,6 +77,11 @@ namespace cSharpSpectrum.Tests
             Post(tv, 0x101, (int)Keys.O);   // WM_KEYUP
             Assert.Equal(0x02, zx.In(0xdffe) & 0x02);
             Assert.False(((ToolStripMenuItem)tv.MainMenuStrip.Items[1]).DropDown.Visible);
+
+            // Alt+F opens the File menu, which takes the key's release, so F must not go down
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(tv, new object[] { new KeyEventArgs(Keys.F | Keys.Alt) });
+            Assert.Equal(0x08, zx.In(0xfdfe) & 0x08);
             tv.Close();
         }
     }
