@@ -1539,12 +1539,13 @@ namespace cSharpSpectrum
 
 		/// <summary>
 		/// Writes the same 27-byte header plus 48K. PC is pushed onto the stack first, because SNA
-		/// stores it there, and popped again after writing. zx_running is cleared for the duration.
+		/// stores it there, and popped again after writing. zx_running is cleared for the duration,
+		/// once the file is open.
 		/// </summary>
 		public void SaveSNABinaryFile(string filename)
 		{
-			zx_running = false;
 			BinaryWriter o = new BinaryWriter(File.OpenWrite(filename));
+			zx_running = false;
 
 			pushpc();
 

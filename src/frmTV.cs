@@ -291,7 +291,14 @@ namespace cSharpSpectrum
                 dialog.Filter = "Snapshots|*.sna";
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    spectrum.SaveSNABinaryFile(dialog.FileName);
+                    try
+                    {
+                        spectrum.SaveSNABinaryFile(dialog.FileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(this, ex.Message, Text);
+                    }
                 }
             }
         }

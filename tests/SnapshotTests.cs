@@ -34,6 +34,11 @@ namespace cSharpSpectrum.Tests
             // and it runs on
             Machine.TypeLine(tv, "PRINT 2+2");
             Assert.Contains("4", Machine.Screen(tv));
+
+            // a save whose folder is not there fails, and the machine runs on
+            Assert.ThrowsAny<IOException>(() => zx.SaveSNABinaryFile(Path.Combine(Machine.TempFile(""), "x.sna")));
+            Machine.TypeLine(tv, "PRINT 3+3");
+            Assert.Contains("6", Machine.Screen(tv));
         }
 
         /// <summary>48K of RAM with a lone ED, a run of EDs, runs of zeros and a counting pattern.</summary>
