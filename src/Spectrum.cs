@@ -2122,7 +2122,7 @@ namespace cSharpSpectrum
 			}
 			else
 			{
-				if (_AF_ >= 0x100) TAPpos = 0;
+				if (_AF_ >= 0x100) { TAPpos = 0; }
 				_AF_ &= 0xBE;
 			}
 			ex_af_af();
