@@ -49,11 +49,11 @@ namespace cSharpSpectrum
             BackColor = Color.Black;
 
             ToolStripMenuItem file = new ToolStripMenuItem("&File");
-            file.DropDownItems.Add("Open &tape...", null, (s, e) => OpenWith("Tapes|*.tap;*.tzx;*.wav", OpenTape));
+            file.DropDownItems.Add("Open &tape...", null, (s, e) => WithFileDialog(new OpenFileDialog(), "Tapes|*.tap;*.tzx;*.wav", OpenTape));
             file.DropDownItems.Add("&Close tape", null, (s, e) => CloseTape());
-            file.DropDownItems.Add("&Open snapshot...", null, (s, e) => OpenWith("Snapshots|*.sna;*.z80", OpenSnapshot));
-            file.DropDownItems.Add("&Save snapshot...", null, (s, e) => SaveSnapshot());
-            file.DropDownItems.Add("Load &ROM...", null, (s, e) => OpenWith("ROM files|*.rom;*.bin|All files|*.*", LoadROM));
+            file.DropDownItems.Add("&Open snapshot...", null, (s, e) => WithFileDialog(new OpenFileDialog(), "Snapshots|*.sna;*.z80", OpenSnapshot));
+            file.DropDownItems.Add("&Save snapshot...", null, (s, e) => WithFileDialog(new SaveFileDialog(), "Snapshots|*.sna", spectrum.SaveSNABinaryFile));
+            file.DropDownItems.Add("Load &ROM...", null, (s, e) => WithFileDialog(new OpenFileDialog(), "ROM files|*.rom;*.bin|All files|*.*", LoadROM));
             file.DropDownItems.Add("R&eset", null, (s, e) => spectrum.Reset());
             file.DropDownItems.Add("E&xit", null, (s, e) => Close());
 
@@ -225,9 +225,10 @@ namespace cSharpSpectrum
         }
 
         #region menu
-        private void OpenWith(string filter, Action<string> open)
+        /// <summary>Asks for a file and hands it to use; a failure is shown in a message box.</summary>
+        private void WithFileDialog(FileDialog dialog, string filter, Action<string> use)
         {
-            using (OpenFileDialog dialog = new OpenFileDialog())
+            using (dialog)
             {
                 dialog.Filter = filter;
                 if (dialog.ShowDialog(this) != DialogResult.OK)
@@ -236,7 +237,7 @@ namespace cSharpSpectrum
                 }
                 try
                 {
-                    open(dialog.FileName);
+                    use(dialog.FileName);
                 }
                 catch (Exception ex)
                 {
@@ -281,25 +282,6 @@ namespace cSharpSpectrum
             else
             {
                 spectrum.LoadSNABinaryFile(filename);
-            }
-        }
-
-        private void SaveSnapshot()
-        {
-            using (SaveFileDialog dialog = new SaveFileDialog())
-            {
-                dialog.Filter = "Snapshots|*.sna";
-                if (dialog.ShowDialog(this) == DialogResult.OK)
-                {
-                    try
-                    {
-                        spectrum.SaveSNABinaryFile(dialog.FileName);
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show(this, ex.Message, Text);
-                    }
-                }
             }
         }
 
