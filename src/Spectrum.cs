@@ -1388,9 +1388,8 @@ namespace cSharpSpectrum
 		}
 
 		/// <summary>
-		/// Reads n bytes into a from offset off and widens them to ints in 0..255. Adding 256 and
-		/// masking with 0xFF leaves the byte value unchanged. If the stream ends early, the
-		/// remaining entries become 0 and n is still returned.
+		/// Reads n bytes into a from offset off and widens them to ints in 0..255. If the stream
+		/// ends early, the remaining entries become 0 and n is still returned.
 		/// </summary>
 		private int ReadBytes(System.IO.BinaryReader _is, int[] a, int off, int n)
 		{
@@ -1410,7 +1409,7 @@ namespace cSharpSpectrum
 				}
 				for (int i = 0; i < n; i++)
 				{
-					a[i + off] = (int)((uint)inStream[i] + (uint)nPixelsWide) & 0xFF;
+					a[i + off] = inStream[i];
 				}
 				return n;
 			}
@@ -1596,7 +1595,7 @@ namespace cSharpSpectrum
 			o.BaseStream.WriteByte((byte)(z80_newBorder));
 			for (int i = 0x4000; i <= 0xffff; i++)
 			{
-				o.BaseStream.WriteByte((byte)((int)mem[i]));
+				o.BaseStream.WriteByte((byte)mem[i]);
 			}
 			o.Close();
 			poppc();
@@ -2233,7 +2232,7 @@ namespace cSharpSpectrum
 					_DE = 0;
 
 
-					if ((long)m_lTapChecksum == lCheck)
+					if (m_lTapChecksum == lCheck)
 					{
 						bGood = true;
 					}
