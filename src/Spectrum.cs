@@ -1810,42 +1810,42 @@ namespace cSharpSpectrum
 					// literal. For example ED ED 05 00 writes five zero bytes. Writing stops at
 					// 0xFFFF or at the end of the data.
 					int[] bzxData = new int[bytesLeft];
-					int _v = 0x4000;
+					int addr = 0x4000;
 
-					int ddd = ReadBytes(_is, bzxData, 0, bytesLeft);
+					int dataLength = ReadBytes(_is, bzxData, 0, bytesLeft);
 
-					int _num = 0;
+					int i = 0;
 
-					int _xFlag;
-					while (_v < 0x10000 && _num < ddd)
+					int dataitem;
+					while (addr < 0x10000 && i < dataLength)
 					{
-						_xFlag = bzxData[_num++];
-						if (_xFlag != 0xed || _num >= ddd)
+						dataitem = bzxData[i++];
+						if (dataitem != 0xed || i >= dataLength)
 						{
 							// "normal" byte
 							// store and increment dest pointer
-							PokeB(_v++, _xFlag);
+							PokeB(addr++, dataitem);
 							continue;
 						}
-						_xFlag = bzxData[_num++];
-						if (_xFlag != 0xed)
+						dataitem = bzxData[i++];
+						if (dataitem != 0xed)
 						{
 							// not 2-byte sequence, store first byte of sequence
 							// first half of compressed bytes sequence byte-pair
-							PokeB(_v++, 0xED);
+							PokeB(addr++, 0xED);
 							// need to test the second byte
-							--_num; // needed for the unpacking to make sense
+							--i; // needed for the unpacking to make sense
 							continue;
 						}
 						// An ED ED without both its count and value bytes ends decoding.
-						if (_num + 1 >= ddd)
+						if (i + 1 >= dataLength)
 						{
 							break;
 						}
-						int _cLen = bzxData[_num++];  // no. of occurences
-						_xFlag = bzxData[_num++]; // other half of compressed bytes sequence byte-pair 
-						while (_cLen-- != 0 && _v < 0x10000)
-						{ PokeB(_v++, _xFlag); }
+						int count = bzxData[i++];  // no. of occurences
+						dataitem = bzxData[i++]; // other half of compressed bytes sequence byte-pair 
+						while (count-- != 0 && addr < 0x10000)
+						{ PokeB(addr++, dataitem); }
 					}
 				}
 				else
@@ -2020,18 +2020,18 @@ namespace cSharpSpectrum
 			compressedLength |= data[ i++ ] << 8;
 
 			int mempage = data[i++ ];
-			int startddr = -1;
+			int addr = -1;
 
 			switch (mempage)
 			{
 				case 4:
-					startddr = 0x08000;
+					addr = 0x08000;
 					break;						// 48K ram 8
 				case 5:
-					startddr = 0x0c000;
+					addr = 0x0c000;
 					break;						// 48K ram 12
 				case 8:
-					startddr = 0x04000;
+					addr = 0x04000;
 					break;						// 48K ram 4
 				default:
 					throw new Exception("Z80 (page): out of range " + mempage);
@@ -2044,7 +2044,7 @@ namespace cSharpSpectrum
 				{
 					throw new Exception("Z80 (page): truncated");
 				}
-				if (startddr > 0xffff)
+				if (addr > 0xffff)
 				{
 					throw new System.Exception("Z80 (page): overrun");
 				}
@@ -2054,9 +2054,9 @@ namespace cSharpSpectrum
 				{	// value as is
 					// Writing the complement first means the second write always differs from
 					// memory, so it takes PokeB's storing path.
-					PokeB(startddr, ~dataitem);
-					PokeB(startddr, dataitem);
-					startddr++;
+					PokeB(addr, ~dataitem);
+					PokeB(addr, dataitem);
+					addr++;
 				}
 				else
 				{
@@ -2068,9 +2068,9 @@ namespace cSharpSpectrum
 					j++;
 					if (dataitem != 0xED)
 					{	// first byte pair in compressed sequence of 2
-						PokeB(startddr, 0);
-						PokeB(startddr, 0xED);
-						startddr++;
+						PokeB(addr, 0);
+						PokeB(addr, 0xED);
+						addr++;
 						--i;
 						j--;
 					}
@@ -2086,20 +2086,20 @@ namespace cSharpSpectrum
 						j++;
 						while (count-- > 0)
 						{
-							if (startddr > 0xffff)
+							if (addr > 0xffff)
 							{
 								throw new System.Exception("Z80 (page): overrun");
 							}
-							PokeB(startddr, ~dataitem);
-							PokeB(startddr, dataitem);
-							startddr++;
+							PokeB(addr, ~dataitem);
+							PokeB(addr, dataitem);
+							addr++;
 						}
 					}
 				}
 			}
 			// A page must end exactly on a 16K boundary; any other end means the decoded length
 			// was wrong.
-			if ((startddr & 0x03fff) != 0)
+			if ((addr & 0x03fff) != 0)
 			{
 				throw new System.Exception("Z80 (page): overrun");
 			}
