@@ -1054,12 +1054,12 @@ namespace cSharpSpectrum
 							if (len >= 0 && (len <= 96))
 							{
 								ed_loopLenT = len;
-								int _regFlag = 0;
+								int changedRegisters = 0;
 
 								if (ed_lastRegVals[0] != _A)
 								{
 									ed_ChangeVal = _A - ed_lastRegVals[0];
-									_regFlag++;
+									changedRegisters++;
 									ed_TimerReg = 0;
 								}
 								ed_lastRegVals[0] = _A;
@@ -1067,7 +1067,7 @@ namespace cSharpSpectrum
 								if (ed_lastRegVals[1] != _B)
 								{
 									ed_ChangeVal = _B - ed_lastRegVals[1];
-									_regFlag++;
+									changedRegisters++;
 									ed_TimerReg = 1;
 								}
 								ed_lastRegVals[1] = _B;
@@ -1075,7 +1075,7 @@ namespace cSharpSpectrum
 								if (ed_lastRegVals[2] != _C)
 								{
 									ed_ChangeVal = _C - ed_lastRegVals[2];
-									_regFlag++;
+									changedRegisters++;
 									ed_TimerReg = 2;
 								}
 								ed_lastRegVals[2] = _C;
@@ -1083,7 +1083,7 @@ namespace cSharpSpectrum
 								if (ed_lastRegVals[3] != _DE >> 8)
 								{
 									ed_ChangeVal = (_DE >> 8) - ed_lastRegVals[3];
-									_regFlag++;
+									changedRegisters++;
 									ed_TimerReg = 3;
 								}
 								ed_lastRegVals[3] = _DE >> 8;
@@ -1091,7 +1091,7 @@ namespace cSharpSpectrum
 								if (ed_lastRegVals[4] != (_DE & 0xff))
 								{
 									ed_ChangeVal = (_DE & 0xff) - ed_lastRegVals[4];
-									_regFlag++;
+									changedRegisters++;
 									ed_TimerReg = 4;
 								}
 								ed_lastRegVals[4] = _DE & 0xff;
@@ -1099,7 +1099,7 @@ namespace cSharpSpectrum
 								if (ed_lastRegVals[5] != _HL >> 8)
 								{
 									ed_ChangeVal = (_HL >> 8) - ed_lastRegVals[5];
-									_regFlag++;
+									changedRegisters++;
 									ed_TimerReg = 5;
 								}
 								ed_lastRegVals[5] =  _HL >> 8;
@@ -1107,7 +1107,7 @@ namespace cSharpSpectrum
 								if (ed_lastRegVals[6] != (_HL & 0xff))
 								{
 									ed_ChangeVal = (_HL & 0xff) - ed_lastRegVals[6];
-									_regFlag++;
+									changedRegisters++;
 									ed_TimerReg = 6;
 								}
 								ed_lastRegVals[6] = _HL & 0xff;
@@ -1115,7 +1115,7 @@ namespace cSharpSpectrum
 								// Exactly one register must change. If two changed, ed_TimerReg
 								// would point at the last one and the loop would not be a simple
 								// counter.
-								if (_regFlag == 1)
+								if (changedRegisters == 1)
 								{
 									if (ed_ChangeVal == -1 || ed_ChangeVal == 1)
 									{
@@ -1468,11 +1468,11 @@ namespace cSharpSpectrum
 
 		public void LoadEmbeddedROM(string filename)
 		{
-			Assembly ths = Assembly.GetExecutingAssembly();
+			Assembly assembly = Assembly.GetExecutingAssembly();
 
-			using (System.IO.Stream imageStreamSource = ths.GetManifestResourceStream(filename))
+			using (System.IO.Stream romStream = assembly.GetManifestResourceStream(filename))
 			{
-				using (System.IO.BinaryReader _is = new BinaryReader(imageStreamSource))
+				using (System.IO.BinaryReader _is = new BinaryReader(romStream))
 				{
 					LoadROM(_is);   //<--The method above
 				}
@@ -1607,9 +1607,9 @@ namespace cSharpSpectrum
 		/// </summary>
 		public void LoadSNABinaryEmbedded(string filename)
 		{
-			Assembly ths = Assembly.GetExecutingAssembly();
+			Assembly assembly = Assembly.GetExecutingAssembly();
 			int[] buffer = new int[0x1b];
-			Stream strm = ths.GetManifestResourceStream(filename);
+			Stream strm = assembly.GetManifestResourceStream(filename);
 			BinaryReader f = new BinaryReader(strm);
 			
 			ReadBytes(f, buffer, 0, 0x1b);

@@ -567,9 +567,9 @@ namespace cSharpSpectrum
         {
             // Alpha 110 black darkens the key on the background image. It is drawn straight onto
             // the form rather than in Paint, so any repaint removes it.
-            SolidBrush myBrush2 = new SolidBrush(Color.FromArgb(110, Color.Black));
-            formGraphics.FillRectangle(myBrush2, rect);
-            myBrush2.Dispose();
+            SolidBrush shadeBrush = new SolidBrush(Color.FromArgb(110, Color.Black));
+            formGraphics.FillRectangle(shadeBrush, rect);
+            shadeBrush.Dispose();
         }
 
         private void showKeyText(int keyID)
@@ -579,8 +579,8 @@ namespace cSharpSpectrum
 
             // This value picks the label set: 0 takes the K branch, 1 takes the E branch, and
             // anything else falls to G.
-            int m_23617 = m_spectrum.mem[23617];
-            if (m_23617 == 0)       // K
+            int mode = m_spectrum.mem[23617];
+            if (mode == 0)       // K
             {
                         #region K mode
                         if (is_SymbolShift_Down)    flags = setCols.E_RED;
@@ -613,7 +613,7 @@ namespace cSharpSpectrum
 
                         #endregion
             }
-            else if (m_23617 == 1)  // E
+            else if (mode == 1)  // E
             {
                         #region E mode
                         if (is_SymbolShift_Down)
