@@ -1740,7 +1740,7 @@ namespace cSharpSpectrum
 				R(R() | 0x080);
 			}
 			// Bit 5 of byte 12 marks the RAM block as compressed.
-			bz80Compressed = (_b12 & 0x20) != 0 ? true : false;
+			bz80Compressed = (_b12 & 0x20) != 0;
 
 			// register pair DE
 			E(buffer[13]);
@@ -1778,8 +1778,8 @@ namespace cSharpSpectrum
 
 			// Interrupt flip flops IFF1 and IFF2 ( non-zero byte if true )
 
-			IFF1(buffer[27] != 0 ? true : false);
-			IFF2(buffer[28] != 0 ? true : false);
+			IFF1(buffer[27] != 0);
+			IFF2(buffer[28] != 0);
 
 			// --- lower 2 bits of this: Interrupt mode (0,1,2)
 			// --- upper 6 bits not applicable to ZX Spectrum

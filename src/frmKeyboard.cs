@@ -934,7 +934,7 @@ namespace cSharpSpectrum
                     {
                         // isDown becomes the new latched state, so the emulated key is pressed
                         // when the latch turns on and released when it turns off.
-                        isDown = is_CapsShift_Down = is_CapsShift_Down == true ? false : true;
+                        isDown = is_CapsShift_Down = !is_CapsShift_Down;
                         m_spectrum.KCAPS(isDown);
                     }
                     break;
@@ -943,7 +943,7 @@ namespace cSharpSpectrum
                 case 38:                                    // SYMBOL SHIFT
                     if (isDown)
                     {
-                        isDown = is_SymbolShift_Down = is_SymbolShift_Down == true ? false : true;
+                        isDown = is_SymbolShift_Down = !is_SymbolShift_Down;
                         m_spectrum.KSYMB(isDown);
                     }
                     break;
